@@ -423,6 +423,7 @@ namespace GenericImporter {
             hasBeenCanceled = false;
 
             RejectedLines = 0;
+            LastError = null;
 
             if(!File.Exists(fileName)) {
                 LastError = "File not found: " + fileName;
@@ -483,13 +484,14 @@ namespace GenericImporter {
 
                     // Assign the extracted values to the object properites.
                     if(!_assign(values, item)) {
-                        // Under StopParsing the error is reported through the return value and
-                        // hasBeenCanceled, with LastError left unchanged.
+                        // Under StopParsing the error is reported through the return value,
+                        // hasBeenCanceled and LastError.
                         switch(_errorBehaviour) {
                         case EnErrorBehaviour.Ignore:
                             break;
                         case EnErrorBehaviour.StopParsing:
                             hasBeenCanceled = true;
+                            LastError = "Line could not be assigned: " + line;
                             return false;
                         case EnErrorBehaviour.SkipElement:
                             // RejectedLines counts only lines rejected here under SkipElement;
