@@ -246,6 +246,11 @@ namespace GenericImporter {
         }
 
         /// <summary>
+        /// Maps the column names of the header to field names of the data class. Used when ColumnAssignMethod is ColumnNameMap.
+        /// </summary>
+        public Dictionary<String, String> ColumnNameMap { get; set; }
+
+        /// <summary>
         /// Number of rejected elements in the last run. Reset before a file import.
         /// </summary>
         public int RejectedLines { get; private set; }
@@ -278,6 +283,9 @@ namespace GenericImporter {
 
         //What does the Importer if errors occur while parsing a file? Default: Elements with reference problems are skipped
         EnErrorBehaviour _errorBehaviour = EnErrorBehaviour.SkipElement;
+
+        // Field of each header column for the assignment by column names; null where a column has none
+        FieldInfo[] _columnFields;
 
         #endregion
 
@@ -432,11 +440,11 @@ namespace GenericImporter {
 
             using(var reader = new StreamReader(fileName, _fileEncoding)) {
 
-                // in case the CSV file contains columns names, we read them to "forget" them later.
-                if(_hasColumnNames) {
-                    // The header is discarded without being read into column names, whatever
-                    // ColumnAssignMethod is set to.
-                    reader.ReadLine();
+                // in case the CSV file contains columns names, we read them for the assignment by column names.
+                String[] columnNames = new String[0];
+                String header = _hasColumnNames ? reader.ReadLine() : null;
+                if(header != null) {
+                    columnNames = (LineSplitter == null) ? header.Split(_splitterChars) : LineSplitter(header);
                 }
 
                 // The assign method is chosen once per file; changing ColumnAssignMethod during a
@@ -447,16 +455,18 @@ namespace GenericImporter {
                     _assign += AssignColumnValuesAnonymous;
                     break;
 
-                // With no assign method registered every data line is read and split but skipped,
-                // so the call returns true with an empty list.
+                // Each column goes to the field of its own name, or to the field that ColumnNameMap
+                // names for it.
                 case EnCsvImportColumnAssignMethod.ColumnNameMap:
-                    _assign = null; //remove all assign methods if any was preset.
-                    break;
-
                 case EnCsvImportColumnAssignMethod.MatchingColumnNames:
                     _assign = null; //remove all assign methods if any was preset.
-                    // This method assigns nothing and always reports success, so items stay at
-                    // their default field values.
+                    _columnFields = new FieldInfo[columnNames.Length];
+                    for(int i = 0; i < columnNames.Length; i++) {
+                        String fieldName = columnNames[i];
+                        if(_columnAssignMethod == EnCsvImportColumnAssignMethod.ColumnNameMap && (ColumnNameMap == null || !ColumnNameMap.TryGetValue(fieldName, out fieldName)))
+                            fieldName = null;
+                        _columnFields[i] = Array.Find(_fieldInfo, field => field.Name == fieldName);
+                    }
                     _assign += AssignColumnValuesMatchingNames;
                     break;
                 }
@@ -565,7 +575,12 @@ namespace GenericImporter {
         /// <param name="aValues"></param>
         /// <param name="aItem"></param>
         /// <returns></returns>
-        static private bool AssignColumnValuesMatchingNames(String[] aValues, T aItem) {
+        private bool AssignColumnValuesMatchingNames(String[] aValues, T aItem) {
+            // A value whose column names no field fails the line, as a surplus value does in field order.
+            for(int i = 0; i < aValues.Length; i++) {
+                if(i >= _columnFields.Length || _columnFields[i] == null || !AssignFieldValue(_columnFields[i], aValues[i], aItem))
+                    return false;
+            }
             return true;
         }
 
