@@ -505,8 +505,10 @@ namespace GenericImporter {
                             return false;
                         case EnErrorBehaviour.SkipElement:
                             // RejectedLines counts only lines rejected here under SkipElement;
-                            // filtered items and ignored errors are not counted.
+                            // filtered items and ignored errors are not counted. The partly filled
+                            // item is dropped, so the next line starts from a new one.
                             RejectedLines += 1;
+                            item = null;
                             continue;
                         }
                     }

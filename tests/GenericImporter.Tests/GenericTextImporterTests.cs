@@ -151,6 +151,7 @@ namespace GenericImporter.Tests {
             var skip = new GenericTextImporter<Person>();
             Assert.Equal("Ann:1 Cid:3", Names(Parse(skip, file)));
             Assert.Equal(1, skip.RejectedLines);
+            Assert.Equal("Ann:1 Cid:0", Names(Parse(skip, Write("Name,Age\nAnn,1\nBob,2,x\nCid\n"))));
 
             var stop = new GenericTextImporter<Person> { ErrorBehaviour = GenericTextImporter<Person>.EnErrorBehaviour.StopParsing };
             Assert.False(stop.ParseFile(file, out var list, out var canceled));
