@@ -15,12 +15,12 @@ namespace DemoImporter
             // 1. Parsing ... result as list
             //
             List<ImportDemo> itemList;
-            bool isreplay;
+            bool hasBeenCanceled;
 
             Console.WriteLine("1. Parsing ... result should be a list of objects");
             // The list file has no header row, so the first line is read as data.
             importer.HasColumnNames = false;
-            bool success = importer.ParseFile(@"../../../TestData/list01.txt", out itemList, out isreplay);
+            bool success = importer.ParseFile(@"../../../TestData/list01.txt", out itemList, out hasBeenCanceled);
             if (!success)
             {
                 Console.WriteLine("Parser failed - maybe missing file?");
@@ -38,7 +38,7 @@ namespace DemoImporter
                 // From here on every parsed item is handed to this handler as the second pass
                 // reads the file.
                 importer.ItemProcessor += new GenericTextImporter<ImportDemo>.ItemProcessorDelegate(ImporterItemProcessor);
-                success = importer.ParseFile(@"../../../TestData/list01.txt", out itemList, out isreplay);
+                success = importer.ParseFile(@"../../../TestData/list01.txt", out itemList, out hasBeenCanceled);
                 if (!success)
                 {
                     Console.WriteLine("Parser failed - maybe missing file?");
@@ -57,7 +57,7 @@ namespace DemoImporter
                     // processor besides converting salary values.
                     importer.ConvertDouble += new GenericTextImporter<ImportDemo>.ConvertDoubleDelegate(ImporterConvertDouble);
                     // The result of this pass is not checked.
-                    success = importer.ParseFile(@"../../../TestData/list01.txt", out itemList, out isreplay);
+                    success = importer.ParseFile(@"../../../TestData/list01.txt", out itemList, out hasBeenCanceled);
                     Console.WriteLine("  => finished (single item processing with extra type conversion)");
                     Console.WriteLine();
 
