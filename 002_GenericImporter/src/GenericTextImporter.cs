@@ -589,10 +589,9 @@ namespace GenericImporter {
         private bool AssignFieldValue(FieldInfo fieldInfo, String value, T item) {
 
             try {
-                var fieldType = fieldInfo.FieldType;
                 // Only the listed full type names are handled; a field of any other type is left
                 // untouched and still counts as success.
-                switch(fieldType.FullName) {
+                switch(fieldInfo.FieldType.FullName) {
                 case "System.Net.IPAddress":
                     fieldInfo.SetValue(item, (ConvertIPAddress != null) ? ConvertIPAddress(fieldInfo, value) : IPAddress.Parse(value));
                     break;
